@@ -1,0 +1,39 @@
+namespace AuraVS
+{
+    using System;
+    using System.Net.Http;
+    using System.Runtime.Serialization.Json;
+    using System.Collections.Concurrent;
+    using System.Threading.Tasks;
+    using System.Runtime.InteropServices;
+    using Microsoft.VisualStudio.Shell;
+    using Microsoft.VisualStudio.Shell.TableManager;
+    using Microsoft.VisualStudio.Shell.Interop;
+    using Microsoft.VisualStudio.Text.Editor;
+    using Microsoft.VisualStudio.Text.Tagging;
+    using Microsoft.VisualStudio.Text;
+    using Microsoft.VisualStudio.Text.Adornments;
+    using Microsoft.VisualStudio.Language.Intellisense;
+    using Task = System.Threading.Tasks.Task;
+
+    internal static class PackageGuids
+    {
+        /// <summary>
+        /// The package GUID text must match the Guid attribute on AuraPackage and the command
+        /// table, so changing it breaks registration.
+        /// </summary>
+        public const string guidAuraPackageString = "a1b2c3d4-e5f6-7890-abcd-ef1234567890";
+        public const string guidAuraCommandSetString = "b2c3d4e5-f6a7-8901-bcde-f01234567891";
+        public static readonly Guid guidAuraPackage = new Guid(guidAuraPackageString);
+        public static readonly Guid guidAuraCommandSet = new Guid(guidAuraCommandSetString);
+    }
+
+    internal static class PackageIds
+    {
+        /// <summary>
+        /// This command ID has to equal the ID declared for the open-panel command in the command
+        /// table.
+        /// </summary>
+        public const int OpenPanelCommandId = 0x0102;
+    }
+}
