@@ -7,13 +7,7 @@ namespace AuraVS
     using System.Threading.Tasks;
     using System.Runtime.InteropServices;
     using Microsoft.VisualStudio.Shell;
-    using Microsoft.VisualStudio.Shell.TableManager;
     using Microsoft.VisualStudio.Shell.Interop;
-    using Microsoft.VisualStudio.Text.Editor;
-    using Microsoft.VisualStudio.Text.Tagging;
-    using Microsoft.VisualStudio.Text;
-    using Microsoft.VisualStudio.Text.Adornments;
-    using Microsoft.VisualStudio.Language.Intellisense;
     using Task = System.Threading.Tasks.Task;
 
     internal static class PackageGuids
