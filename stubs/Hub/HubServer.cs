@@ -245,9 +245,16 @@ namespace AuraHubStandIn
                     body = await reader.ReadToEndAsync();
                 }
 
-                _output.WriteLine($"{request.HttpMethod} {request.Url.PathAndQuery} {body}".TrimEnd());
+                var printed = $"{request.HttpMethod} {request.Url.PathAndQuery} {body}".TrimEnd();
+                var route = request.HttpMethod + " " + request.Url.AbsolutePath;
                 var query = request.QueryString;
-                switch (request.HttpMethod + " " + request.Url.AbsolutePath)
+                // A stream is printed once it is registered, so a send after the line reaches it.
+                if (route != "GET /hub/actions/stream")
+                {
+                    _output.WriteLine(printed);
+                }
+
+                switch (route)
                 {
                     case "GET /hub/health":
                         Reply(response, 200, "{\"status\":\"ok\",\"version\":\"" + typeof(HubServer).Assembly.GetName().Version + "\"}");
@@ -263,6 +270,8 @@ namespace AuraHubStandIn
                             _streamProjectPath = query["project_path"] ?? "";
                             _streams.Add(response.OutputStream);
                         }
+
+                        _output.WriteLine(printed);
 
                         WriteEvent(response.OutputStream, ": ping\n");
                         return;

@@ -20,13 +20,17 @@ namespace AuraVS.Tests
     internal static class Shared
     {
         private static readonly StringWriter HubLog = new StringWriter();
+        /// <summary>
+        /// The synchronized writer locks itself for each write, so reads take the same lock.
+        /// </summary>
+        private static readonly TextWriter HubOutput = TextWriter.Synchronized(HubLog);
 
         static Shared()
         {
             Root = Path.Combine(Path.GetTempPath(), "auravs-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
-            Hub = new HubServer(TextWriter.Synchronized(HubLog));
+            Hub = new HubServer(HubOutput);
             Hub.Start();
         }
 
@@ -43,17 +47,35 @@ namespace AuraVS.Tests
         /// </summary>
         public static string[] Requests()
         {
-            lock (HubLog)
+            lock (HubOutput)
             {
                 return HubLog.ToString().Replace("\\/", "/").Split('\n');
             }
         }
 
-        public static string WaitForRequest(string start, string containing = "", int afterCount = 0)
+        /// <summary>
+        /// The index the hub's next request line will have.
+        /// </summary>
+        public static int Mark() => Requests().Length - 1;
+
+        public static string WaitForRequest(int mark, string start, params string[] containing)
         {
             string found = null;
-            WaitFor(() => (found = Requests().Skip(afterCount).FirstOrDefault(line => line.StartsWith(start) && line.Contains(containing))) != null, start + " " + containing);
+            WaitFor(() => (found = Matching(mark, start, containing).FirstOrDefault()) != null, start + " " + string.Join(" ", containing));
             return found;
+        }
+
+        public static string[] Matching(int mark, string start, params string[] containing)
+        {
+            return Requests().Skip(mark).Where(line => line.StartsWith(start) && containing.All(line.Contains)).ToArray();
+        }
+
+        /// <summary>
+        /// Asserts that something does not happen within a short window.
+        /// </summary>
+        public static void Never(Func<bool> condition, string what, int windowMs = 2000)
+        {
+            Assert.Throws<TimeoutException>(() => WaitFor(condition, what, windowMs));
         }
 
         public static void WaitFor(Func<bool> condition, string what, int timeoutMs = 20000)
