@@ -46,7 +46,9 @@ namespace AuraVS.Tests
 
             session.Host.Execute("line 2");
             session.Host.Execute("type // edited");
-            Shared.WaitForRequest(mark, "POST /context/focus", "\"cursor_line\":2,\"dirty_documents\":[{\"path\":\"" + session.Player + "\",\"version\":\"");
+            var dirty = Shared.WaitForRequest(mark, "POST /context/focus", "\"cursor_line\":2,\"dirty_documents\":[{\"path\":\"" + session.Player + "\",\"version\":\"");
+            // While the buffer stays unsaved the same context is sent again about every 5 s.
+            Shared.WaitFor(() => Shared.Matching(mark, dirty).Length >= 2, "the dirty-buffer heartbeat");
             session.Host.Execute("save");
             Shared.WaitForRequest(mark, "POST /context/focus", "\"cursor_line\":2,\"dirty_documents\":[]");
             Assert.Equal("class Player\n// edited{\n}\n", File.ReadAllText(session.Player));
