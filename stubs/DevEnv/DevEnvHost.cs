@@ -51,13 +51,13 @@ namespace DevEnvStandIn
             {
                 UIThread.Instance.Invoke(() => running = Run(words[0], argument));
             }
-            catch (Exception ex) when (!(ex is ArgumentException))
-            {
-                _output.WriteLine(words[0] + " failed: " + ex.Message);
-            }
             catch (ArgumentException)
             {
                 _output.WriteLine(Usage);
+            }
+            catch (Exception ex)
+            {
+                _output.WriteLine(words[0] + " failed: " + ex.Message);
             }
 
             return running;
