@@ -131,11 +131,10 @@ namespace EnvDTE
         /// </summary>
         internal Window Activate(string path)
         {
-            var fullPath = Path.GetFullPath(path);
-            var document = OpenDocuments.Find(item => string.Equals(item.FullName, fullPath, System.StringComparison.OrdinalIgnoreCase));
+            var document = FindOpen(path);
             if (document == null)
             {
-                document = new Document(this, fullPath);
+                document = new Document(this, Path.GetFullPath(path));
                 OpenDocuments.Add(document);
             }
 
@@ -144,6 +143,15 @@ namespace EnvDTE
             var window = new Window(document);
             Events.WindowEvents.Raise(window, lost);
             return window;
+        }
+
+        /// <summary>
+        /// The open document of a path, compared in full and without regard to case; null when none.
+        /// </summary>
+        internal Document FindOpen(string path)
+        {
+            var fullPath = Path.GetFullPath(path);
+            return OpenDocuments.Find(item => string.Equals(item.FullName, fullPath, System.StringComparison.OrdinalIgnoreCase));
         }
 
         internal void Remove(Document document)

@@ -93,8 +93,7 @@ namespace VisualStudioStandIn
             pitemid = 0;
             pdwCookie = 0;
             ppunkDocData = IntPtr.Zero;
-            var fullPath = Path.GetFullPath(pszMkDocument);
-            var document = OpenDocuments.Find(item => string.Equals(item.FullName, fullPath, StringComparison.OrdinalIgnoreCase));
+            var document = FindOpen(pszMkDocument);
             if (document == null)
             {
                 return SFalse;
