@@ -830,7 +830,11 @@ namespace AuraVS
             foreach (var action in batch.Actions)
                 results.Add(await DispatchActionAsync(action, projectPath));
             var diagnostics = await CaptureDiagnosticsAsync();
-            await PostDiagnosticsAsync(diagnostics, projectPath);
+            // A failed diagnostics post is reported in the result, as in reconciliation, so the
+            // writes already applied are still persisted and reported.
+            var diagnosticsStatus = "ready";
+            try { await PostDiagnosticsAsync(diagnostics, projectPath); }
+            catch { diagnosticsStatus = "failed"; }
             // Compile errors are rendered as "file(line,column): error code: message" lines. The
             // code is always empty here.
             var compileErrors = string.Join("\n", diagnostics.Where(item => item.Severity == "error")
@@ -840,7 +844,7 @@ namespace AuraVS
                 SessionId = batch.SessionId, ExecutorId = executorId, ProjectPath = projectPath,
                 OperationId = batch.OperationId ?? "", AttemptId = batch.AttemptId ?? "",
                 FencingToken = batch.FencingToken, ReceiptId = receiptId,
-                Results = results, CompileErrors = compileErrors, DiagnosticsCollectionStatus = "ready"
+                Results = results, CompileErrors = compileErrors, DiagnosticsCollectionStatus = diagnosticsStatus
             };
             // The result is persisted before the send, so a crash or hub outage after the file
             // writes still reports them later.
@@ -1042,10 +1046,11 @@ namespace AuraVS
                 if (!Encoding.UTF8.GetBytes(current).SequenceEqual(expectedBefore))
                     throw new InvalidOperationException("The open document changed after approval, so Avori did not overwrite it.");
                 var edit = text.StartPoint.CreateEditPoint();
-                // EnvDTE absolute offsets are one-based, so the zero-based character offset from
-                // the action is shifted by one. Offset 0 becomes 1, which inserts before the first
-                // character.
-                edit.MoveToAbsoluteOffset(offset + 1);
+                // EnvDTE absolute offsets are one-based and count each line break, CRLF too, as one
+                // character, so the zero-based character offset from the action is taken over the
+                // text before it with CRLF folded, then shifted by one. Offset 0 becomes 1, which
+                // inserts before the first character.
+                edit.MoveToAbsoluteOffset(current.Substring(0, offset).Replace("\r\n", "\n").Length + 1);
                 edit.Insert(content);
                 // Saving pushes the buffer edit to disk, so the readback in DispatchActionAsync
                 // sees the inserted text and not the old file.

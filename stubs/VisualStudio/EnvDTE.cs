@@ -257,14 +257,34 @@ namespace EnvDTE
         }
 
         /// <summary>
-        /// Inserts text at a zero-based character offset and raises LineChanged.
+        /// Inserts text at a zero-based index of Text and raises LineChanged.
         /// </summary>
         internal void Insert(int offset, string text)
         {
             Text = Text.Insert(offset, text);
             Saved = false;
-            _dte.Events.TextEditorEvents.Raise(new TextPoint(this, offset + 1), new TextPoint(this, offset + text.Length + 1), 0);
+            _dte.Events.TextEditorEvents.Raise(new TextPoint(this, OffsetOf(offset)), new TextPoint(this, OffsetOf(offset + text.Length)), 0);
         }
+
+        /// <summary>
+        /// The zero-based index in Text of a one-based EnvDTE offset, which counts each line break,
+        /// CR LF too, as one character.
+        /// </summary>
+        internal int IndexOf(int absoluteCharOffset)
+        {
+            var index = 0;
+            for (var offset = 1; offset < absoluteCharOffset && index < Text.Length; offset++)
+            {
+                index += Text[index] == '\r' && index + 1 < Text.Length && Text[index + 1] == '\n' ? 2 : 1;
+            }
+
+            return index;
+        }
+
+        /// <summary>
+        /// The one-based EnvDTE offset of a zero-based index in Text.
+        /// </summary>
+        internal int OffsetOf(int index) => Text.Substring(0, index).Replace("\r\n", "\n").Length + 1;
     }
 
     public class TextSelection
@@ -290,11 +310,12 @@ namespace EnvDTE
 
         public TextPoint StartPoint => new TextPoint(_document, 1);
 
-        public TextPoint EndPoint => new TextPoint(_document, _document.Text.Length + 1);
+        public TextPoint EndPoint => new TextPoint(_document, _document.OffsetOf(_document.Text.Length));
     }
 
     /// <summary>
-    /// A position in a document as a one-based character offset, as in EnvDTE.
+    /// A position in a document as a one-based character offset, as in EnvDTE: each line break,
+    /// CR LF too, counts as one character.
     /// </summary>
     public class TextPoint
     {
@@ -320,19 +341,25 @@ namespace EnvDTE
         public string GetText(object PointOrCount)
         {
             var end = PointOrCount is TextPoint point ? point.AbsoluteCharOffset : AbsoluteCharOffset + (int)PointOrCount;
-            var from = System.Math.Min(AbsoluteCharOffset, end) - 1;
-            return Document.Text.Substring(from, System.Math.Abs(end - AbsoluteCharOffset));
+            var from = Document.IndexOf(System.Math.Min(AbsoluteCharOffset, end));
+            return Document.Text.Substring(from, Document.IndexOf(System.Math.Max(AbsoluteCharOffset, end)) - from);
         }
 
         public void MoveToAbsoluteOffset(int Offset)
         {
+            if (Offset < 1 || Offset > Document.OffsetOf(Document.Text.Length))
+            {
+                throw new System.ArgumentException("The offset is outside the document.", nameof(Offset));
+            }
+
             AbsoluteCharOffset = Offset;
         }
 
         public void Insert(string Text)
         {
-            Document.Insert(AbsoluteCharOffset - 1, Text);
-            AbsoluteCharOffset += Text.Length;
+            var index = Document.IndexOf(AbsoluteCharOffset);
+            Document.Insert(index, Text);
+            AbsoluteCharOffset = Document.OffsetOf(index + Text.Length);
         }
     }
 }

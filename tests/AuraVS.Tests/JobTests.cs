@@ -77,22 +77,42 @@ namespace AuraVS.Tests
             using var session = new Session();
             var enemy = session.File("Assets/Scripts/Enemy.cs");
             File.WriteAllText(enemy, "class Enemy\n{\n}\n");
+            // The open document has CR LF line breaks, which the editor counts as one character each.
+            File.WriteAllText(session.Player, "class Player\r\n{\r\n}\r\n");
             session.Connect();
             session.Host.Execute("error Assets/Scripts/Player.cs 3 5 CS1002: ; expected");
             var result = session.Send("[{\"type\":\"WriteFile\",\"path\":\"Assets/Scripts/New.cs\",\"content\":\"class New {}\\n\"},"
                 + "{\"type\":\"CreateFile\",\"path\":\"Assets/Made.cs\",\"content\":\"class Made {}\"},"
                 + "{\"type\":\"InsertCode\",\"path\":\"Assets/Scripts/Enemy.cs\",\"content\":\"    int hp;\\r\\n\",\"offset\":14},"
-                + "{\"type\":\"InsertCode\",\"path\":\"Assets/Scripts/Player.cs\",\"content\":\"    int score;\\n\",\"offset\":15},"
+                + "{\"type\":\"InsertCode\",\"path\":\"Assets/Scripts/Player.cs\",\"content\":\"    int score;\\n\",\"offset\":17},"
                 + "{\"type\":\"OpenFile\",\"path\":\"Assets/Scripts/New.cs\"},{\"type\":\"ReportDiagnostics\"}]");
 
             Assert.Equal("class New {}\n", File.ReadAllText(session.File("Assets/Scripts/New.cs")));
             Assert.Equal("class Made {}", File.ReadAllText(session.File("Assets/Made.cs")));
             Assert.Equal("class Enemy\n{\n    int hp;\n}\n", File.ReadAllText(enemy));
-            Assert.Equal("class Player\n{\n    int score;\n}\n", File.ReadAllText(session.Player));
+            Assert.Equal("class Player\r\n{\r\n    int score;\r\n}\r\n", File.ReadAllText(session.Player));
             Assert.Equal(session.File("Assets/Scripts/New.cs"), session.Host.Ide.ActiveDocument.FullName);
             Assert.Equal(6, Regex.Matches(result, "\"status\":\"completed\",\"success\":true").Count);
             Assert.Contains("\"after_hash\":\"a590ab8290c07ffd06e1e1fd34fda088198b2c6bb73abacd92de30deb88fb467\"", result);
             Assert.Contains("\"compile_errors\":\"Assets/Scripts/Player.cs(3,5): error : CS1002: ; expected\"", result);
+
+            // A hub that is gone once the writes are done still gets their receipt when it is back.
+            var outbox = new DurableOutbox(Shared.OutboxFile);
+            Shared.WaitFor(() => outbox.CountAsync(CancellationToken.None).Result == 0, "the delivered receipt to leave the outbox");
+            Shared.ForgetHubPort();
+            File.WriteAllText(Shared.PortFile, "not a port");
+            try
+            {
+                var mark = Shared.Mark();
+                Shared.Hub.Execute("send [{\"type\":\"WriteFile\",\"path\":\"Assets/Late.cs\",\"content\":\"x\"}]");
+                Shared.WaitFor(() => outbox.CountAsync(CancellationToken.None).Result > 0, "the receipt of the writes made while the hub is away");
+                File.WriteAllText(Shared.PortFile, Shared.Hub.Port.ToString());
+                Shared.WaitForRequest(mark, "POST /hub/action_result", "Late.cs", "\"diagnostics_collection_status\":\"failed\"");
+            }
+            finally
+            {
+                File.WriteAllText(Shared.PortFile, Shared.Hub.Port.ToString());
+            }
         }
 
         [Fact]
