@@ -49,7 +49,7 @@ namespace AuraVS
             _package = package;
             _dte = dte;
 
-            var menuCommandId = new CommandID(PackageGuids.guidAuraCommandSet, 258);
+            var menuCommandId = new CommandID(PackageGuids.guidAuraCommandSet, PackageIds.OpenPanelCommandId);
             var menuItem = new MenuCommand((sender, args) => _ = ThreadHelper.JoinableTaskFactory.RunAsync(OpenPanelAsync), menuCommandId);
             commandService.AddCommand(menuItem);
 
