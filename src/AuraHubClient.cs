@@ -398,8 +398,8 @@ namespace AuraVS
             {
                 // One token drives both loops. Switching projects or stopping cancels both
                 // together.
-                var actionStreamTask = Task.Run(() => RunActionStreamLoopAsync(normalized, next.Token));
-                var reconciliationTask = Task.Run(() => RunReconciliationLoopAsync(normalized, next.Token));
+                _ = Task.Run(() => RunActionStreamLoopAsync(normalized, next.Token));
+                _ = Task.Run(() => RunReconciliationLoopAsync(normalized, next.Token));
             }
             await Task.CompletedTask;
         }
@@ -714,10 +714,9 @@ namespace AuraVS
                 IntPtr documentPointer = IntPtr.Zero;
                 try
                 {
-                    uint lockType;
                     // A zero pointer or a failed HRESULT both mean the path is not in the running
                     // document table.
-                    if (!ErrorHandler.Succeeded(runningDocuments.FindAndLockDocument(0, target, out _, out _, out documentPointer, out lockType))
+                    if (!ErrorHandler.Succeeded(runningDocuments.FindAndLockDocument(0, target, out _, out _, out documentPointer, out _))
                         || documentPointer == IntPtr.Zero)
                     {
                         states.Add(new ReconciliationDocumentState { Path = relative, State = "not_open" });
@@ -1116,8 +1115,7 @@ namespace AuraVS
             ErrorItems errorItems = null;
             try
             {
-                var dte2 = dte as DTE2;
-                errorItems = dte2?.ToolWindows?.ErrorList?.ErrorItems;
+                errorItems = (dte as DTE2)?.ToolWindows?.ErrorList?.ErrorItems;
             }
             catch { }
             // If the Error List cannot be reached, an empty list is returned and the caller still
@@ -1153,10 +1151,9 @@ namespace AuraVS
 
         private static async Task PostDiagnosticsAsync(List<EditorDiagnostic> diagnostics, string projectPath)
         {
-            var activeFile = "";
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
             var dte = Package.GetGlobalService(typeof(SDTE)) as EnvDTE.DTE;
-            activeFile = dte?.ActiveDocument?.FullName ?? "";
+            var activeFile = dte?.ActiveDocument?.FullName ?? "";
             await PostAsync("/editor/diagnostics", new DiagnosticsPayload
             {
                 Editor = EngineName,
