@@ -5,7 +5,6 @@ using System.Linq;
 using System.IO;
 using System.Threading.Tasks;
 using EnvDTE;
-using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 
 namespace AuraVS

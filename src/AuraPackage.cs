@@ -1,14 +1,9 @@
 namespace AuraVS
 {
     using System;
-    using System.Net.Http;
     using System.Runtime.InteropServices;
     using System.Threading;
-    using System.Threading.Tasks;
-    using Microsoft.VisualStudio;
     using Microsoft.VisualStudio.Shell;
-    using Microsoft.VisualStudio.Shell.Interop;
-    using Microsoft.VisualStudio.Threading;
     using Task = System.Threading.Tasks.Task;
 
     /// <summary>

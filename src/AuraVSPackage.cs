@@ -1,14 +1,6 @@
 namespace AuraVS
 {
     using System;
-    using System.Net.Http;
-    using System.Runtime.Serialization.Json;
-    using System.Collections.Concurrent;
-    using System.Threading.Tasks;
-    using System.Runtime.InteropServices;
-    using Microsoft.VisualStudio.Shell;
-    using Microsoft.VisualStudio.Shell.Interop;
-    using Task = System.Threading.Tasks.Task;
 
     internal static class PackageGuids
     {
