@@ -470,8 +470,8 @@ namespace AuraVS
                         HostVersion = hostVersion,
                         EditorInteractive = true
                     });
-                    var endpoint = $"{EngineName}&project_path={Uri.EscapeDataString(projectPath)}&executor_id={Uri.EscapeDataString(executorId)}&capabilities={Uri.EscapeDataString(Capabilities)}&metadata={Uri.EscapeDataString(metadataJson)}";
-                    using var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{port}/hub/actions/stream?engine={endpoint}");
+                    var query = $"{EngineName}&project_path={Uri.EscapeDataString(projectPath)}&executor_id={Uri.EscapeDataString(executorId)}&capabilities={Uri.EscapeDataString(Capabilities)}&metadata={Uri.EscapeDataString(metadataJson)}";
+                    using var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{port}/hub/actions/stream?engine={query}");
                     request.Headers.Accept.ParseAdd("text/event-stream");
                     using var response = await StreamHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
                     if (response.StatusCode == HttpStatusCode.Unauthorized) throw new InvalidOperationException("Avori authentication expired.");
